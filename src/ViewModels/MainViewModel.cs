@@ -190,6 +190,7 @@ namespace MediaInfoViewer.ViewModels
             // The path is stored before the await, so Retry and Refresh still work when this load
             // fails.
             _currentPath = path;
+            Raise(nameof(CurrentPath));
             FileName = Path.GetFileName(path);
             FolderPath = Path.GetDirectoryName(path) ?? "";
             Report = null;
@@ -240,6 +241,7 @@ namespace MediaInfoViewer.ViewModels
             var token = _cts.Token;
 
             _currentPath = pathA;
+            Raise(nameof(CurrentPath));
             FileName = Path.GetFileName(pathA);
             FolderPath = Path.GetDirectoryName(pathA) ?? "";
             RawText = "";
@@ -370,6 +372,7 @@ namespace MediaInfoViewer.ViewModels
             // that is already disposed.
             if (_cts != null) { _cts.Cancel(); _cts.Dispose(); _cts = null; }
             _currentPath = null;
+            Raise(nameof(CurrentPath));
             Report = null;
 
             FileName = ""; FolderPath = "";
@@ -393,8 +396,10 @@ namespace MediaInfoViewer.ViewModels
             if (string.IsNullOrEmpty(exePath)) return;
             _service.SetExePath(exePath);
             EngineVersion = _service.EngineVersion;
-            // The EngineVersion setter does not raise, so the change is raised here.
+            // The EngineVersion setter does not raise, so the change is raised here, with the path
+            // that the footer shows.
             Raise(nameof(EngineVersion));
+            Raise(nameof(MediaInfoExePath));
         }
 
         private void ToggleSection(string section)
