@@ -56,9 +56,13 @@ namespace MediaInfoViewer.Tests
         public async Task OpenFileShowsItsDetails()
         {
             var vm = NewViewModel();
+            var raised = new List<string>();
+            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
             await vm.LoadFileAsync(Video, CancellationToken.None);
 
             Assert.True(vm.IsLoaded, vm.ErrorTitle + " " + vm.ErrorDetail);
+            // The folder's tooltip follows CurrentPath.
+            Assert.Contains(nameof(vm.CurrentPath), raised);
             Assert.Equal("video.mkv", vm.FileName);
             Assert.Equal(Media, vm.FolderPath);
             Assert.Equal(Video, vm.CurrentPath);
