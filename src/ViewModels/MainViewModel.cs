@@ -419,11 +419,13 @@ namespace MediaInfoViewer.ViewModels
             // The raw report is read lazily, on the first expand only. Every load resets RawText,
             // so a new file is read again. The placeholder also makes RawText non-empty, so
             // toggling again while a read is pending does not start a second read. If the read
-            // fails, RawText goes back to empty so the next expand tries again.
+            // fails, RawText goes back to empty so the next expand tries again. A load or Clear
+            // replaces _cts, so a read that finishes after it writes nothing over the newer view.
             if (!IsRawExpanded || !string.IsNullOrEmpty(RawText) || string.IsNullOrEmpty(_currentPath)) return;
+            var cts = _cts;
             RawText = "正在读取…";
-            try { RawText = await _service.LoadRawTextAsync(_currentPath, CancellationToken.None); }
-            catch { RawText = ""; }
+            try { var raw = await _service.LoadRawTextAsync(_currentPath, CancellationToken.None); if (cts == _cts) RawText = raw; }
+            catch { if (cts == _cts) RawText = ""; }
         }
 
         private void CollapseSections()

@@ -234,6 +234,15 @@ namespace MediaInfoViewer.Tests
             vm.CopyRequested += text => copied = text;
             vm.CopyRawCommand.Execute(null);
             Assert.Equal(raw, copied);
+
+            // A read still pending when another file opens must not stand in for the new file's.
+            await vm.LoadFileAsync(Video2, CancellationToken.None);
+            vm.ToggleRawCommand.Execute(null);
+            await vm.LoadFileAsync(Audio, CancellationToken.None);
+            await Task.Delay(1000);
+            vm.ToggleRawCommand.Execute(null);
+            await WaitFor(() => vm.RawText.Contains("StreamKind"));
+            Assert.Contains("audio.mp3", vm.RawText);
         }
 
         [Fact]
