@@ -91,8 +91,9 @@ namespace MediaInfoViewer.Services
             foreach (string ext in MediaExtensions)
             {
                 string shellPath = RootPath + ext + @"\Shell";
-                // CreateSubKey opens the key when it exists, so this runs in both branches.
-                using (RegistryKey shell = Registry.CurrentUser.CreateSubKey(shellPath))
+                // Registering creates the Shell key when it is absent; removal only opens it, so an
+                // extension that was never registered gets no empty key.
+                using (RegistryKey shell = register ? Registry.CurrentUser.CreateSubKey(shellPath) : Registry.CurrentUser.OpenSubKey(shellPath, true))
                 {
                     if (shell == null) continue;
 
