@@ -67,7 +67,8 @@ namespace MediaInfoViewer.Services
             var processName = Process.GetCurrentProcess().ProcessName;
             for (int attempt = 0; attempt < WaitForWindowMs / CheckIntervalMs; attempt++)
             {
-                foreach (var p in Process.GetProcessesByName(processName))
+                var processes = Process.GetProcessesByName(processName);
+                foreach (var p in processes)
                 {
                     if (p.Id != currentPid)
                     {
@@ -79,6 +80,7 @@ namespace MediaInfoViewer.Services
                             // again.
                             try { ShowWindow(p.MainWindowHandle, SW_RESTORE); } catch { }
                             try { SetForegroundWindow(p.MainWindowHandle); } catch { }
+                            foreach (var q in processes) { try { q.Dispose(); } catch { } }
                             return true;
                         }
                     }
