@@ -56,13 +56,13 @@ namespace MediaInfoViewer.Services
                 ContainerFormat(a, b)
             };
 
-            int differences = 0;
+            int same = 0;
             foreach (CompareRow row in rows)
             {
-                if (row.Equal) differences++;
+                if (row.Equal) same++;
             }
 
-            return new CompareResult(rows, differences, rows.Count - differences);
+            return new CompareResult(rows, same, rows.Count - same);
         }
 
         /// <summary>
