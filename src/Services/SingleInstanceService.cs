@@ -48,9 +48,7 @@ namespace MediaInfoViewer.Services
         public static IReadOnlyList<string> DecodePaths(string payload)
         {
             if (string.IsNullOrEmpty(payload)) return new List<string>();
-            var parts = payload.Split('\n');
-            var list = parts.ToList();
-            return list;
+            return payload.Split('\n').ToList();
         }
 
         private const int CheckIntervalMs = 80;
