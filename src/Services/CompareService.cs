@@ -243,7 +243,7 @@ namespace MediaInfoViewer.Services
         {
             // Text that cannot be parsed is shown as "0.000 fps" rather than hidden. "30000/1001"
             // is shown as "29.970 fps".
-            double value = Number(raw) == null ? 0 : (double)Number(raw);
+            double value = Number(raw) ?? 0;
             return value.ToString("0.000", Inv) + " fps";
         }
 
