@@ -208,7 +208,7 @@ namespace MediaInfoViewer.Formatting
             if (string.IsNullOrWhiteSpace(text)) return false;
             // Invariant culture, so "23.976" parses the same on a locale that uses comma decimals.
             // Float allows exponents and surrounding whitespace, but not thousands separators.
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            return double.TryParse(text, NumberStyles.Float, Inv, out value);
         }
 
     }
